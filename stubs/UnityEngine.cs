@@ -50,9 +50,9 @@ namespace UnityEngine
             GameObject source = (GameObject)(Object)original;
             var copies = new Dictionary<Object, Object>();
             GameObject copy = source.CloneTree(copies);
-            foreach (KeyValuePair<Object, Object> pair in copies)
+            foreach (KeyValuePair<Object, Object> pair in copies.Where(pair => pair.Key is Component))
             {
-                for (Type type = pair.Key.GetType(); pair.Key is Component && type != typeof(Object); type = type.BaseType)
+                for (Type type = pair.Key.GetType(); type != typeof(Object); type = type.BaseType)
                 {
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public |
                         BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
