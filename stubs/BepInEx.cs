@@ -78,8 +78,9 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            if (fileValues.TryGetValue(section + "." + key, out string text)) entry.SetSerializedValue(text);
+            // Listed before the file's value is applied, since applying it saves the file too.
             entries.Add(entry);
+            if (fileValues.TryGetValue(section + "." + key, out string text)) entry.SetSerializedValue(text);
             Save();
             return entry;
         }
