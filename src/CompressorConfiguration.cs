@@ -22,7 +22,7 @@ namespace VoiceCompression
         /// Starts disabled so nothing is processed before the constructor publishes the real config
         /// values.
         /// </summary>
-        private static CompressorSettings _current = new(false, -18f, 4f, 5f, 150f, 3f, 6f, -1f);
+        private static CompressorSettings _current = new(enabled: false);
 
         public ConfigEntry<bool> Enabled { get; }
         public ConfigEntry<float> ThresholdDb { get; }
@@ -93,7 +93,7 @@ namespace VoiceCompression
         /// </summary>
         internal static void Bypass()
         {
-            Volatile.Write(ref _current, new CompressorSettings(false, -18f, 4f, 5f, 150f, 3f, 6f, -1f));
+            Volatile.Write(ref _current, new CompressorSettings(enabled: false));
         }
     }
 }
