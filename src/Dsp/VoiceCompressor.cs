@@ -104,7 +104,7 @@ public sealed class VoiceCompressor
                 }
                 else
                 {
-                    peak = Math.Max(peak, Math.Abs((double)sample));
+                    peak = Math.Max(peak, Math.Abs(sample));
                 }
             }
 
