@@ -121,7 +121,7 @@ namespace VoiceCompression.UI
 
                 // Clones are built under an inactive parent so their Awake/Start and native
                 // listeners do not run before they are configured.
-                staging = new GameObject("VoiceCompression - Staging", typeof(RectTransform));
+                staging = new GameObject(ControlPrefix + "Staging", typeof(RectTransform));
                 staging.SetActive(false);
                 staging.transform.SetParent(transform, false);
 
@@ -177,7 +177,7 @@ namespace VoiceCompression.UI
         private void AddHeading(MenuSlider template, float x, float y)
         {
             GameObject obj = Instantiate(template.elementNameText.gameObject, staging.transform, false);
-            obj.name = "VoiceCompression - Heading";
+            obj.name = ControlPrefix + "Heading";
             createdObjects.Add(obj);
             obj.SetActive(false);
             StripLocalization(obj);
@@ -225,7 +225,7 @@ namespace VoiceCompression.UI
         private float AddGuideBlock(MenuSlider template, float x, float y, int index, string content)
         {
             GameObject obj = Instantiate(template.elementNameText.gameObject, staging.transform, false);
-            obj.name = "VoiceCompression - Setup tips " + index;
+            obj.name = ControlPrefix + "Setup tips " + index;
             obj.SetActive(false);
             createdObjects.Add(obj);
             StripLocalization(obj);
